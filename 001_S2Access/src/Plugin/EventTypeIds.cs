@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace S2Access.Plugin
+{
+    /// <summary>
+    /// Shared zero-length sequence for callers that have no event type ids to supply.
+    /// </summary>
+    static class EventTypeIds
+    {
+        public static IEnumerable<string> Empty = new string[0];
+    }
+}
