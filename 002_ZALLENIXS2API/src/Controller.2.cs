@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Portable.Licensing;
 using System.Security.Cryptography.X509Certificates;
 using System.Resources;
 

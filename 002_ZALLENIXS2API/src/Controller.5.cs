@@ -15,11 +15,6 @@ using Newtonsoft.Json.Converters;
 
 using Microsoft.CSharp.RuntimeBinder;
 
-using PortalManager;
-using ConfigManager;
-using ZALLENIX.S2API.V2;
-using ZALLENIX.S2API.Native;
-using S2API_ControllerMonitor.Managers;
 
 namespace ZALLENIX.S2API {
 	public partial class Controller {

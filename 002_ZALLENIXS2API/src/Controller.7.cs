@@ -1,4 +1,3 @@
-using ZALLENIX.Automation;
 using System;
 using Newtonsoft.Json.Linq;
 using System.Runtime.CompilerServices;

@@ -1,11 +1,127 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
+using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ZALLENIX.S2API {
 	public partial class Controller {
+		private string _username;
+		private string _password;
+		private logDelegate log;
+		private WebClient _client = new WebClient();
+		private BackgroundWorker worker = new BackgroundWorker();
+		private SessionInfo _sessionInfo = new SessionInfo();
+		private bool _stop = true;
+
+		private bool _S2APITrialLicense;
+		private DateTime _S2APILicenseExpiration;
+
+		// Keyed by state machine id, the value is the prefixed object id ("n1", "p2", ...)
+		private Dictionary<string, string> _stateMachine = new Dictionary<string, string>();
+		private Dictionary<string, Node> _nodes = new Dictionary<string, Node>();
+		private Dictionary<string, Portal> _portals = new Dictionary<string, Portal>();
+		private Dictionary<string, Input> _inputs = new Dictionary<string, Input>();
+		private Dictionary<string, Output> _outputs = new Dictionary<string, Output>();
+		private Dictionary<string, string> _portalStates = new Dictionary<string, string>();
+		private Dictionary<string, string> _nodeStates = new Dictionary<string, string>();
+		private Dictionary<string, string> _inputStates = new Dictionary<string, string>();
+		private Dictionary<string, string> _outputStates = new Dictionary<string, string>();
+		private Dictionary<string, string> _s2EventTypes = new Dictionary<string, string>();
+		private Dictionary<int, S2AccessLevel> _accessLevels = new Dictionary<int, S2AccessLevel>();
+		private Dictionary<int, S2CardFormat> _cardFormats = new Dictionary<int, S2CardFormat>();
+		private Dictionary<int, S2CardStatus> _cardStatuses = new Dictionary<int, S2CardStatus>();
+		private Dictionary<int, S2Location> _locations = new Dictionary<int, S2Location>();
+		private Dictionary<int, S2ThreatLevel> _threatLevels = new Dictionary<int, S2ThreatLevel>();
+		private Dictionary<int, Partition> _partitions = new Dictionary<int, Partition>();
+		private List<string> _validPortalIds = new List<string>();
+		private List<string> _inputsOnPortals = new List<string>();
+		private List<string> _outputsOnPortals = new List<string>();
+		private S2PersonConfig _personConfig;
+
+		public event EventHandler<StateEventArgs> StateEventReceived;
+		public event EventHandler<EventReceivedArgs> EventReceived;
+
+		public string Address { get; }
+		public bool Connected { get; set; }
+		public string S2LicenseID { get; private set; }
+		public int S2MaxPortalsLicensed { get; private set; }
+		public string S2SwVersion { get; private set; }
+
+		public Dictionary<string, Node> Nodes => _nodes;
+		public Dictionary<string, Portal> Portals => _portals;
+		public Dictionary<string, Input> Inputs => _inputs;
+		public Dictionary<string, Output> Outputs => _outputs;
+		public Dictionary<string, string> NodeStates => _nodeStates;
+		public Dictionary<string, string> PortalStates => _portalStates;
+		public Dictionary<string, string> InputStates => _inputStates;
+		public Dictionary<string, string> OutputStates => _outputStates;
+		public Dictionary<string, string> S2EventTypes => _s2EventTypes;
+		public ReadOnlyDictionary<string, ReadOnlyCollection<string>> S2EventTypeMappings => _s2EventTypeMappings;
+
+		public Controller(string address, string username, string password, logDelegate log) {
+			Address = address;
+			_username = username;
+			_password = password;
+			this.log = log;
+			worker.DoWork += stateMonitoringLoop;
+			worker.RunWorkerCompleted += monitoringLoopStopped;
+		}
+
+		/// <summary>
+		/// Logs in and puts the session on the shared headers. A refused login or an address that
+		/// does not answer is logged and leaves Connected false.
+		/// </summary>
+		public void connect(bool restartMonitoring) {
+			string response = "";
+			try {
+				_client.Headers.Remove(HttpRequestHeader.Cookie);
+				_client.Headers.Remove(HttpRequestHeader.ContentType);
+				_client.Headers.Add(HttpRequestHeader.ContentType, "application/x-www-form-urlencoded");
+				response = _client.UploadString(Address + _loginPath, "POST",
+					"username=" + Uri.EscapeDataString(_username ?? "") + "&password=" + Uri.EscapeDataString(_password ?? ""));
+				_client.Headers.Remove(HttpRequestHeader.ContentType);
+				_sessionInfo = JsonConvert.DeserializeObject<SessionInfo>(response);
+				_client.Headers.Add(HttpRequestHeader.Cookie, "session_id=" + _sessionInfo.session_id);
+				Connected = true;
+				log("S2API: Connected to " + Address);
+			} catch (Exception e) {
+				_client.Headers.Remove(HttpRequestHeader.ContentType);
+				Connected = false;
+				log("S2API: Error during connect() - " + e.Message);
+				log("S2API: **********" + Environment.NewLine + response + Environment.NewLine + "S2API: **********");
+			}
+
+			if (restartMonitoring) startStateMonitoring();
+		}
+
+		public void disconnect() {
+			// Stopping first keeps monitoringLoopStopped from reconnecting.
+			stopStateMonitoring();
+			try {
+				if (Connected) _client.DownloadString(Address + _logoutPath);
+			} catch (Exception e) {
+				log("S2API: Error during disconnect() - " + e.Message);
+			}
+			Connected = false;
+		}
+
+		public void reconnect() {
+			log("S2API: Reconnecting to " + Address);
+			connect(true);
+		}
+
+		public static bool authenticate(string address, string username, string password, logDelegate log) {
+			Controller controller = new Controller(address, username, password, log);
+			controller.connect(false);
+			bool authenticated = controller.Connected;
+			controller.disconnect();
+			return authenticated;
+		}
+
 		public void getS2Config() {
 			string rjson = "";
 			try {

@@ -1,4 +1,3 @@
-using ZALLENIX.Automation;
 using System;
 using System.Collections.Generic;
 
