@@ -7,18 +7,18 @@ using VideoOS.Platform.AccessControl;
 using VideoOS.Platform.AccessControl.Elements;
 using VideoOS.Platform.AccessControl.Plugin;
 using VideoOS.Platform.AccessControl.TypeCategories;
-using VideoOS.Platform.Logging;
 using ZALLENIX.S2API;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Net.NetworkInformation;
 using System.Globalization;
 using S2Access.Resources;
-using VideoOS.Platform.AccessControl.DeployConfiguration;
 using System.Xml.Schema;
 
 namespace S2Access.Managers
 {
+    using Properties = S2Access.Plugin.Properties;
+
     public class S2AccessConfigurationManager : ACConfigurationManager
     {
         private ISystem _system;
@@ -174,8 +174,8 @@ namespace S2Access.Managers
             // S2 event types
             var controllerEventList = new List<ACEventType>();
             // Event types are grouped by the keys "c" (controller), "n" (node), "p" (portal) and
-            // "rp" (reader). Indexing a missing key throws KeyNotFoundException, which neither
-            // fetch path catches. Each entry must also exist in S2EventTypes.
+            // "rp" (reader). Indexing a missing key throws KeyNotFoundException, which both
+            // fetch paths report as FetchConfigError. Each entry must also exist in S2EventTypes.
             foreach (var et in controller.S2EventTypeMappings["c"])
             {
                 // Event type ids are "e" plus the S2 event type key. If the same key appears in
@@ -329,7 +329,7 @@ namespace S2Access.Managers
                 _controller.disconnect();
 
             }
-            catch (ACConfigurationException ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 string message = string.Format(CultureInfo.InvariantCulture,
                                                "Error creating configuration: {0}", ex.Message);
@@ -379,7 +379,7 @@ namespace S2Access.Managers
                 controller.disconnect();
 
             }
-            catch (ACConfigurationException ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 string message = string.Format(CultureInfo.InvariantCulture,
                                                "Error creating configuration: {0}", ex.Message);

@@ -192,7 +192,7 @@ namespace S2Access.Plugin
 
                 if (propertyDefinition != null)
                 {
-                    var key = property.Key;
+                    var key = property.Value;
                     if (string.IsNullOrWhiteSpace(key))
                     {
                         return new ACPropertyValidationResult(property.Key, propertyDefinition.DisplayName + " cannot be empty.");
