@@ -1,8 +1,10 @@
 // Stand-in for the video management server's SDK (VideoOS.Platform.Messaging): the in-process
 // message channel between the server's plug-ins and the operators' clients.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using VideoOS.Platform.AccessControl.Plugin;
 
 namespace VideoOS.Platform.Messaging
 {
@@ -56,7 +58,18 @@ namespace VideoOS.Platform.Messaging
             }
             foreach (MessageReceiver receiver in receivers)
             {
-                ThreadPool.QueueUserWorkItem(state => receiver(message, destination, source));
+                ThreadPool.QueueUserWorkItem(state =>
+                {
+                    // A receiver's failure is logged; it does not end the host.
+                    try
+                    {
+                        receiver(message, destination, source);
+                    }
+                    catch (Exception e)
+                    {
+                        ACUtil.Log(true, "MessageCommunication", message.MessageId + ": " + e.Message);
+                    }
+                });
             }
         }
     }
