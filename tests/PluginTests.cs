@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading.Tasks;
+using System.Threading;
 using Newtonsoft.Json;
 using S2Access.Managers;
 using VideoOS.Platform;
@@ -75,7 +75,8 @@ namespace S2Access.Tests
             system.ConnectionManager.ACSystemConnectionStateChanged += (s, c) => connected = c;
             // Connect outside xunit's synchronization context, which would otherwise hold the test
             // open until the monitoring worker that Connect starts has finished.
-            Task.Run(() => system.ConnectionManager.Connect()).Wait();
+            SynchronizationContext.SetSynchronizationContext(null);
+            system.ConnectionManager.Connect();
             Assert.True(connected);
             return system;
         }
@@ -166,6 +167,16 @@ namespace S2Access.Tests
             Assert.Equal(0.5, reports.First().Progress);
             Assert.Equal("jsmith", reports.Last().Username);
             Assert.Equal(new[] { "p1" }, reports.Last().Configuration.Elements.OfType<ACUnit>().Where(u => u.UnitTypeId == "Portal").Select(u => u.Id));
+        }
+
+        [Fact]
+        public void ConnectWithAWrongPasswordReportsDisconnected()
+        {
+            ACSystem system = NewSystem("wrong");
+            bool? connected = null;
+            system.ConnectionManager.ACSystemConnectionStateChanged += (s, c) => connected = c;
+            system.ConnectionManager.Connect();
+            Assert.False(connected);
         }
 
         [Fact]

@@ -59,7 +59,7 @@ namespace S2Access.Managers
             _controller.connect(false);
             _controller.getS2Config();
             ACUtil.Log(false, "Connect", "Connected to S2 - " + _controller.Address);
-            FireACSystemConnectionStateChanged(true);
+            FireACSystemConnectionStateChanged(_controller.Connected);
             _controller.StateEventReceived += _system.StateManager.StateEventReceived;
             _controller.EventReceived += _system.EventManager.EventReceived;
             _controller.startStateMonitoring();
