@@ -202,6 +202,9 @@ namespace S2Access.Tests
             Assert.Equal(new[] { "snInit" }, states["n9"].StateTypeIds);
             Assert.Equal(ACBuiltInIconKeys.DoorUnknown, states["p9"].IconKey);
             Assert.Equal(ACBuiltInIconKeys.DoorUnknown, states["i9"].IconKey);
+
+            system.ConnectionManager.Disconnect();
+            Assert.Equal(ACBuiltInIconKeys.ServerDisconnected, system.StateManager.GetStates(new[] { server }).Single().IconKey);
         }
         [Fact]
         public void DoorCommandsWithTheSystemsAndAnOperatorsLogin()
