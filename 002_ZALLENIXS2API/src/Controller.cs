@@ -83,17 +83,16 @@ namespace ZALLENIX.S2API {
 				_client.Headers.Add(HttpRequestHeader.ContentType, "application/x-www-form-urlencoded");
 				response = _client.UploadString(Address + _loginPath, "POST",
 					"username=" + Uri.EscapeDataString(_username ?? "") + "&password=" + Uri.EscapeDataString(_password ?? ""));
-				_client.Headers.Remove(HttpRequestHeader.ContentType);
 				_sessionInfo = JsonConvert.DeserializeObject<SessionInfo>(response);
 				_client.Headers.Add(HttpRequestHeader.Cookie, "session_id=" + _sessionInfo.session_id);
 				Connected = true;
 				log("S2API: Connected to " + Address);
 			} catch (Exception e) {
-				_client.Headers.Remove(HttpRequestHeader.ContentType);
 				Connected = false;
 				log("S2API: Error during connect() - " + e.Message);
 				log("S2API: **********" + Environment.NewLine + response + Environment.NewLine + "S2API: **********");
 			}
+			_client.Headers.Remove(HttpRequestHeader.ContentType);
 
 			if (restartMonitoring) startStateMonitoring();
 		}
