@@ -156,6 +156,24 @@ namespace S2Access.Tests
         }
 
         [Fact]
+        public void CancelDuringAFetchEndsInFetchConfigCanceled()
+        {
+            ACSystem system = NewSystem();
+            ACFetchConfigurationStatusChangedEventArgs status = null;
+            system.ConfigurationManager.FetchConfigurationStatusChanged += (s, e) => status = e;
+            system.ConfigurationManager.StartFetchConfiguration();
+            // The fetch clears the flag when it starts, so the cancel is repeated until it ends.
+            while (status == null)
+            {
+                system.ConfigurationManager.CancelFetchConfiguration();
+                Thread.Sleep(1);
+            }
+
+            Assert.Null(status.Configuration);
+            Assert.Equal("Fetch config cancelled!", status.Error);
+        }
+
+        [Fact]
         public void PersonalizedFetchReportsProgressThenTheOperatorsConfiguration()
         {
             ACSystem system = NewSystem();
@@ -215,9 +233,12 @@ namespace S2Access.Tests
             Assert.Equal(new[] { "sp5" }, StateOf("p1").StateTypeIds);
             Assert.Equal("p1", EventOf("e9").SourceId);
 
-            Assert.True(system.CommandManager.ExecuteCommand("p3", "Disable", "jsmith", "op-pass", "vms").Success);
-            Assert.Equal(ACBuiltInIconKeys.DoorClosedLocked, StateOf("p3").IconKey);
-            Assert.Equal("p3", EventOf("e11").SourceId);
+            // jsmith is given door 1 only: the controller refuses the command on door 3.
+            system.CommandManager.ExecuteCommand("p3", "Disable", "jsmith", "op-pass", "vms");
+            system.CommandManager.ExecuteCommand("p1", "Lock", "jsmith", "op-pass", "vms");
+            Assert.Equal("p1", EventOf("e10").SourceId);
+            Assert.DoesNotContain(_states, s => s.Id == "p3");
+            Assert.DoesNotContain(_events, e => e.SourceId == "p3");
         }
 
         [Fact]

@@ -302,6 +302,8 @@ namespace S2Controller
             KeyValuePair<JToken, JToken> portal = Portals().FirstOrDefault(p => p.Value["id"].ToString() == Field(form, "id"));
             if (portal.Value == null)
                 throw new Refusal(404, "Unknown portal " + Field(form, "id"));
+            if (!session.User["portals"].Any(id => (int)id == (int)portal.Value["id"]))
+                throw new Refusal(403, "Portal " + portal.Value["id"] + " is not given to " + session.User["username"]);
             if ((int)portal.Key["partition"] != session.Partition && Field(form, "allPartitions") != "true")
                 throw new Refusal(403, "Portal " + portal.Value["id"] + " is outside the active partition");
 

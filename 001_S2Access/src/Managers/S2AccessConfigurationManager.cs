@@ -109,8 +109,8 @@ namespace S2Access.Managers
         /// </summary>
         public override void CancelFetchConfiguration()
         {
-            // This only sets a flag. The fetch methods shown never read it, and cancellation is
-            // reported only if the controller throws OperationCanceledException.
+            // This only sets a flag. Each fetch reads it once the controller's configuration is
+            // loaded, and a set flag ends that fetch as canceled instead of reporting it.
             _cancelFetchConfiguration = true;
         }
 
@@ -315,6 +315,8 @@ namespace S2Access.Managers
                 _controller.getS2Config();
 
                 List<ACElement> config =  FetchConfig(_controller);
+                if (_cancelFetchConfiguration)
+                    throw new OperationCanceledException();
 
                 foreach (var el in config)
                 {
@@ -365,6 +367,8 @@ namespace S2Access.Managers
                 controller.getS2Config();
 
                 List<ACElement> config = FetchConfig(controller);
+                if (_cancelFetchConfiguration)
+                    throw new OperationCanceledException();
 
                 foreach (var el in config)
                 {
