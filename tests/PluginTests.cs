@@ -301,6 +301,8 @@ namespace S2Access.Tests
             MessageCommunicationManager.Start(serverId);
             MessageCommunication channel = MessageCommunicationManager.Get(serverId);
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048);
+            // The key is made now: making it takes seconds under Mono, which the handshake's wait would not allow.
+            string publicKey = rsa.ToXmlString(false);
             S2MilestoneAuthKeys keys = null;
             S2MilestoneAuthInfo credentials = null;
             List<S2AccessActivityEvent> activity = null;
@@ -308,7 +310,7 @@ namespace S2Access.Tests
             {
                 if (keys == null)
                 {
-                    S2MilestoneAuthInfo init = new S2MilestoneAuthInfo { ID = (string)message.Data, PublicKey = rsa.ToXmlString(false) };
+                    S2MilestoneAuthInfo init = new S2MilestoneAuthInfo { ID = (string)message.Data, PublicKey = publicKey };
                     channel.TransmitMessage(new Message("S2AccessAuthInitResponse", Utilities.ObjectToByteArray(init)), null, null, null);
                 }
                 return null;
