@@ -145,7 +145,7 @@ namespace S2Controller
                     session.Partition = (int)JObject.Parse(Field(form, "json"))["id"];
                     return new JObject { ["id"] = session.Partition };
                 case "/portal/":
-                    return new JArray(Portals().Where(p => (int)p.Key["partition"] == session.Partition && session.User["portals"].Any(id => (int)id == (int)p.Value["id"]))
+                    return new JArray(Portals().Where(p => (int)p.Key["partition"] == session.Partition && IsGiven(session, p.Value))
                                                .Select(p => new JObject { ["id"] = p.Value["id"], ["name"] = p.Value["name"] }));
                 case "/location/":
                     return new JArray(_data["locations"].Where(l => (int)l["partition"] == session.Partition).Select(Location));
@@ -280,6 +280,12 @@ namespace S2Controller
             return _data["nodes"].SelectMany(n => n["portals"].Select(p => new KeyValuePair<JToken, JToken>(n, p)));
         }
 
+        // Whether the session's user is given the portal.
+        private static bool IsGiven(Session session, JToken portal)
+        {
+            return session.User["portals"].Any(id => (int)id == (int)portal["id"]);
+        }
+
         private JObject SetState(string stateMachineId, string state)
         {
             JObject item;
@@ -302,7 +308,7 @@ namespace S2Controller
             KeyValuePair<JToken, JToken> portal = Portals().FirstOrDefault(p => p.Value["id"].ToString() == Field(form, "id"));
             if (portal.Value == null)
                 throw new Refusal(404, "Unknown portal " + Field(form, "id"));
-            if (!session.User["portals"].Any(id => (int)id == (int)portal.Value["id"]))
+            if (!IsGiven(session, portal.Value))
                 throw new Refusal(403, "Portal " + portal.Value["id"] + " is not given to " + session.User["username"]);
             if ((int)portal.Key["partition"] != session.Partition && Field(form, "allPartitions") != "true")
                 throw new Refusal(403, "Portal " + portal.Value["id"] + " is outside the active partition");
