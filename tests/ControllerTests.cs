@@ -126,16 +126,18 @@ namespace S2Access.Tests
             Controller controller = Connected("jsmith", "op-pass");
             controller.getS2Config();
             var events = new ConcurrentQueue<S2Event>();
-            controller.StateEventReceived += (s, e) => { };
             controller.EventReceived += (s, e) => e.activityLog.ForEach(events.Enqueue);
             controller.startStateMonitoring();
 
+            // A state change with no state subscriber is passed over.
+            _standIn.Simulate("state", "statemachineid=1214&state=1");
             _standIn.Simulate("activity", "{\"typeid\":\"1\",\"portalid\":\"3\"}");
             _standIn.Simulate("activity", "{\"typeid\":\"6\",\"portalid\":\"1\"}");
             _standIn.Simulate("activity", "{\"typeid\":\"2\",\"portalid\":\"1\"}");
 
             Assert.True(StandIn.Within(() => events.Count >= 1));
             Assert.Equal("2", events.Single().EventTypeId);
+            Assert.False(_standIn.Logged("Error in stateMonitoringLoop()"));
             controller.disconnect();
         }
 
@@ -230,6 +232,11 @@ namespace S2Access.Tests
 
             controller.GetThreatLevels();
             Assert.True(_standIn.Logged("Threat Level: (3): High"));
+
+            // A password with form characters still reaches the server whole.
+            Controller guard = Connected("guard", "gu&rd+1%");
+            guard.ChangeThreatLevel(2, 1);
+            Assert.Equal(1, guard.GetCurrentThreatLevel(2));
         }
 
         [Fact]

@@ -44,7 +44,9 @@ namespace ZALLENIX.S2API
             // Single quotes are doubled so names like O'Brien stay inside the quoted filter value;
             // null search text becomes an empty filter rather than throwing.
             string safeText = (searchText ?? "").Replace("'", "''");
-            string json = "";
+            // An empty list stands in for the response until one arrives, so a failed first
+            // filter adds nobody instead of ending the search.
+            string json = "[]";
             try
             {
                 foreach (var s in searchFilters)
@@ -137,8 +139,8 @@ namespace ZALLENIX.S2API
             // The CSRF token goes in the query string; a missing session token yields an empty
             // value.
             string path = String.Format("{0}{1}/{2}?_csrf={3}", Address, _personPath, person.id, _sessionInfo.csrft);
-            // Because the headers are shared, this content type stays on the shared client after
-            // the call; nothing here removes it.
+            // The headers are shared, but the request takes this content type off them again when
+            // it is sent.
             client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
             try
             {
@@ -161,12 +163,10 @@ namespace ZALLENIX.S2API
                 client.Headers = _client.Headers;
                 try
                 {
-                    // The whole response is buffered before decoding; the stream must stay open
-                    // while the image is built, so the image is created inside the using block.
-                    using (MemoryStream mstr = new MemoryStream(client.DownloadData(Address + picFile)))
-                    {
-                        result = Image.FromStream(mstr, true);
-                    }
+                    // The whole response is buffered before decoding; the image needs its stream
+                    // open for as long as it lives, so the stream is left to the image.
+                    MemoryStream mstr = new MemoryStream(client.DownloadData(Address + picFile));
+                    result = Image.FromStream(mstr, true);
                 }
                 catch (Exception ex)
                 {
@@ -185,7 +185,7 @@ namespace ZALLENIX.S2API
             client.Headers.Add(HttpRequestHeader.ContentType, "application/x-www-form-urlencoded");
             try
             {
-                string json = "csrft=" + _sessionInfo.csrft + "&json=" + JsonConvert.SerializeObject(partition);
+                string json = "csrft=" + _sessionInfo.csrft + "&json=" + Uri.EscapeDataString(JsonConvert.SerializeObject(partition));
                 client.UploadString(Address + _partitionSwitchPath, "POST", json);
             }
             catch (WebException ex)

@@ -34,7 +34,7 @@ namespace ZALLENIX.S2API {
 			EventHandler<StateEventArgs> stateEventReceived;
 			EventHandler<EventReceivedArgs> eventReceived;
 			// The handlers are read once, before the loop, so subscribers added or removed later
-			// are not seen here; they must not be null when they fire.
+			// are not seen here; one with no subscriber is skipped.
 			stateEventReceived = StateEventReceived;
 			eventReceived = EventReceived;
 
@@ -45,6 +45,7 @@ namespace ZALLENIX.S2API {
 				
 				if(_stop) {
 					log("S2API: Stopping stateMonitoringLoop()");
+					client.Dispose();
 					return;
 				}
 
@@ -167,11 +168,11 @@ namespace ZALLENIX.S2API {
 					}
 					// Fire off NodeStateChanged Event
 					if(sArgs.updatedObjects.Count > 0) {
-						stateEventReceived(this, sArgs);
+						stateEventReceived?.Invoke(this, sArgs);
 					}
 					// Fire off if you got an event!
 					if(eventsAdded) {
-						eventReceived(this, eventArgs);
+						eventReceived?.Invoke(this, eventArgs);
 					}
 				} catch (Exception ex) {
 					// Any failure marks the connection as down, which ends the loop; the raw
@@ -184,6 +185,7 @@ namespace ZALLENIX.S2API {
 					log("S2API: **********" + Environment.NewLine + result + Environment.NewLine + "S2API: **********");
 				}
 			}
+			client.Dispose();
 		}
 		#endregion
 	}

@@ -108,10 +108,12 @@ namespace ZALLENIX.S2API
         {
             if (partitionId != 0)
             {
-                // The partition list is fetched only when empty; an id missing from a non-empty
-                // list throws KeyNotFoundException here rather than being refreshed.
+                // The partition list is fetched only when empty; an id still missing from it fails
+                // the command rather than being refreshed.
                 if (this._partitions.Count == 0)
                     this.GetPartitions();
+                if (!this._partitions.ContainsKey(partitionId))
+                    return false;
                 this.setActivePartition(this._partitions[partitionId]);
             }
 
@@ -157,8 +159,8 @@ namespace ZALLENIX.S2API
             }
             var webclient = new System.Net.WebClient();
             // The shared client's header collection object is assigned, not copied, so the
-            // Content-Type added on the next line also lands on _client's headers and stays there
-            // after this call.
+            // Content-Type added on the next line also lands on _client's headers, until the request
+            // takes it off them again when it is sent.
             webclient.Headers = this._client.Headers;
             webclient.Headers.Add(HttpRequestHeader.ContentType, "application/x-www-form-urlencoded");
 
@@ -367,7 +369,7 @@ namespace ZALLENIX.S2API
             }
             catch (Exception e)
             {
-                log("S2API GetThreatLevels error: " + e.Message);
+                log("S2API GetPartitions error: " + e.Message);
             }
         }
 
@@ -445,9 +447,9 @@ namespace ZALLENIX.S2API
             json.location = locationId;
             json.applytosublocations = applyToSublocations;
 
-            // The JSON is embedded in the form body without URL encoding, so characters such as &
-            // or + inside the password would split or alter the form fields.
-            var use_data = string.Format(@"csrft={0}&json={1}", this._sessionInfo.csrft, JsonConvert.SerializeObject(json));
+            // The JSON is URL encoded, so characters such as & or + inside the password stay in the
+            // json field.
+            var use_data = string.Format(@"csrft={0}&json={1}", this._sessionInfo.csrft, Uri.EscapeDataString(JsonConvert.SerializeObject(json)));
             // Set on the shared client for this POST only and removed below once the request
             // returns or fails with a WebException.
             this._client.Headers.Add(HttpRequestHeader.ContentType, "application/x-www-form-urlencoded");

@@ -210,11 +210,11 @@ namespace ZALLENIX.S2API {
 												}
 											}
 										}
-
-										// A node is stored only when it has children; a childless
-										// node is registered in _stateMachine but never in _nodes.
-										_nodes.Add(newNode._id, newNode);
 									}
+
+									// A node is stored whether or not it has children, like its
+									// entry in _stateMachine.
+									_nodes.Add(newNode._id, newNode);
 								}
 							}
 						}
