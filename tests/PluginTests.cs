@@ -185,6 +185,11 @@ namespace S2Access.Tests
             Assert.Equal(0.5, reports.First().Progress);
             Assert.Equal("jsmith", reports.Last().Username);
             Assert.Equal(new[] { "p1" }, reports.Last().Configuration.Elements.OfType<ACUnit>().Where(u => u.UnitTypeId == "Portal").Select(u => u.Id));
+
+            // A failed login ends the operator's own fetch with an error.
+            Assert.True(system.ConfigurationManager.StartFetchPersonalizedConfiguration("jsmith", "wrong", "0"));
+            Assert.True(StandIn.Within(() => reports.Count == 4));
+            Assert.Equal("Fetch config error!", reports.Last().Error);
         }
 
         [Fact]
@@ -303,6 +308,9 @@ namespace S2Access.Tests
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048);
             // The key is made now: making it takes seconds under Mono, which the handshake's wait would not allow.
             string publicKey = rsa.ToXmlString(false);
+            RSACryptoServiceProvider otherRsa = new RSACryptoServiceProvider(2048);
+            string otherPublicKey = otherRsa.ToXmlString(false);
+            bool otherGotAKey = false;
             S2MilestoneAuthKeys keys = null;
             S2MilestoneAuthInfo credentials = null;
             List<S2AccessActivityEvent> activity = null;
@@ -310,11 +318,19 @@ namespace S2Access.Tests
             {
                 if (keys == null)
                 {
-                    S2MilestoneAuthInfo init = new S2MilestoneAuthInfo { ID = (string)message.Data, PublicKey = publicKey };
+                    S2MilestoneAuthInfo init = new S2MilestoneAuthInfo { ID = (string)message.Data, PublicKey = publicKey, Username = "jsmith" };
                     channel.TransmitMessage(new Message("S2AccessAuthInitResponse", Utilities.ObjectToByteArray(init)), null, null, null);
                 }
                 return null;
             }, new CommunicationIdFilter("S2AccessAuthInit"));
+            // Another operator's client answers every AuthInit too, and must get no key.
+            channel.RegisterCommunicationFilter((message, destination, source) =>
+            {
+                S2MilestoneAuthInfo init = new S2MilestoneAuthInfo { ID = (string)message.Data, PublicKey = otherPublicKey, Username = "admin" };
+                channel.TransmitMessage(new Message("S2AccessAuthInitResponse", Utilities.ObjectToByteArray(init)), null, null, null);
+                return null;
+            }, new CommunicationIdFilter("S2AccessAuthInit"));
+            channel.RegisterCommunicationFilter((message, destination, source) => otherGotAKey |= Encoding.UTF8.GetString(otherRsa.Decrypt((byte[])message.Data, false)).Contains("AesKey"), new CommunicationIdFilter("S2AccessAuthKey"));
             channel.RegisterCommunicationFilter((message, destination, source) =>
             {
                 keys = JsonConvert.DeserializeObject<S2MilestoneAuthKeys>(Encoding.UTF8.GetString(rsa.Decrypt((byte[])message.Data, false)));
@@ -344,6 +360,7 @@ namespace S2Access.Tests
             Assert.Equal("jsmith", credentials.Username);
             Assert.Equal("op-pass", credentials.Password);
             Assert.Equal(keys.ID, credentials.ID);
+            Assert.False(otherGotAKey);
 
             _standIn.Simulate("activity", "{\"typeid\":\"2\",\"portalid\":\"1\"}");
             Assert.True(StandIn.Within(() => activity != null));

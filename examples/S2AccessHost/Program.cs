@@ -55,7 +55,7 @@ namespace S2AccessHost
             {
                 if (e.Configuration == null)
                 {
-                    Console.WriteLine("Personalized fetch: {0:0%} {1} ({2})", e.Progress, e.Message, e.Username);
+                    Console.WriteLine("Personalized fetch: {0:0%} {1} ({2})", e.Progress, e.Message ?? e.Error, e.Username);
                     return;
                 }
                 Console.WriteLine("Personalized configuration for {0} (version {1}):", e.Username, e.ConfigVersion);

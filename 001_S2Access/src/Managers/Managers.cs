@@ -160,11 +160,13 @@ namespace S2Access.Managers
             S2MilestoneAuthInfo s2Info = Utilities.ByteArrayToObject(message.Data as byte[]) as S2MilestoneAuthInfo;
             string idString = s2Info.ID;
             ACUtil.Log(false, "S2AccessAuthInitResponseHandler", $"Received S2AccessAuthInitResponse from Smart Client ({idString})");
-            _AuthThreads[idString].Abort();
             Thread removeThread;
-            _AuthThreads.TryRemove(idString, out removeThread);
-            if (_messageCommunication != null && message.Data != null && _s2Creds.ContainsKey(idString))
+            // Every client sees the AuthInit, so only the first answer with the user name of this
+            // login stops it and is given a key.
+            if (_messageCommunication != null && message.Data != null && _s2Creds.ContainsKey(idString) && s2Info.Username == _s2Creds[idString].Username
+                && _AuthThreads.TryRemove(idString, out removeThread))
             {
+                removeThread.Abort();
                 //provide an AES key to the smart client over the secure channel
                 Aes aes = Aes.Create();
                 _s2Creds[idString].AesKey = aes.Key;

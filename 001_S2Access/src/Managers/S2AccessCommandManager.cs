@@ -40,11 +40,12 @@ namespace S2Access.Managers {
 			ZALLENIX.S2API.Controller controller = new ZALLENIX.S2API.Controller(_system.ConnectionManager.Controller.Address, username, password, S2AccessConfigurationManager.log);
 			controller.connect(false);
 
-			controller.setDoorState(portalId, commandTypeId, partitionId);
-
-            // Each command opens and closes its own connection; if setDoorState throws, this
-            // disconnect is skipped.
-            controller.disconnect();
+			try {
+				controller.setDoorState(portalId, commandTypeId, partitionId);
+			} finally {
+				// Each command opens and closes its own connection, also when setDoorState throws.
+				controller.disconnect();
+			}
 			return new ACCommandResult(true);
         }
 		#endregion

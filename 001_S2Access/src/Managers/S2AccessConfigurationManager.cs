@@ -324,11 +324,9 @@ namespace S2Access.Managers
                 }
 
                 // Fetched elements reach the admin tool only through this event, raised on the
-                // background thread. Disconnect runs after the event. If anything earlier throws,
-                // the connection is left open.
+                // background thread. Disconnect runs after the event, or after a failure.
                 FireFetchConfigurationStatusChanged(new ACFetchConfigurationStatusChangedEventArgs(ACConfiguration.CreateACConfiguration(DateTime.Now, config)));
                 ACUtil.Log(false, "S2ConfigurationManager", "Fetching configuration complete.");
-                _controller.disconnect();
 
             }
             catch (Exception ex) when (!(ex is OperationCanceledException))
@@ -345,10 +343,15 @@ namespace S2Access.Managers
                 ACUtil.Log(false, "S2ConfigurationManager", message);
                 FireFetchConfigurationStatusChanged(new ACFetchConfigurationStatusChangedEventArgs(StringResources.FetchConfigCanceled));
             }
+            finally
+            {
+                _controller?.disconnect();
+            }
         }
 
         private void FetchPersonalizedConfiguration(string username, string password)
         {
+            Controller controller = null;
             try
             {
                 ACUtil.Log(false, "S2ConfigurationManager", "Fetching personalized (" + username + ") configuration...");
@@ -362,7 +365,7 @@ namespace S2Access.Managers
 
                 // The personalized fetch connects with the caller's own credentials, so the
                 // elements returned reflect what that S2 user can see.
-                Controller controller = new Controller(Address, username, password, log);
+                controller = new Controller(Address, username, password, log);
                 controller.connect(false);
                 controller.getS2Config();
 
@@ -380,7 +383,6 @@ namespace S2Access.Managers
                 // StartFetchPersonalizedConfiguration is not used here.
                 FireFetchPersonalizedConfigurationStatusChanged(new ACFetchPersonalizedConfigurationStatusChangedEventArgs(ACConfiguration.CreateACConfiguration(DateTime.Now, config), username, "1"));
                 ACUtil.Log(false, "S2ConfigurationManager", "Fetching personalized (" + username + ") configuration complete.");
-                controller.disconnect();
 
             }
             catch (Exception ex) when (!(ex is OperationCanceledException))
@@ -388,9 +390,7 @@ namespace S2Access.Managers
                 string message = string.Format(CultureInfo.InvariantCulture,
                                                "Error creating configuration: {0}", ex.Message);
                 ACUtil.Log(true, "S2ConfigurationManager", message);
-                // Failures in the personalized fetch are reported through the shared-fetch status
-                // event rather than the personalized one.
-                FireFetchConfigurationStatusChanged(new ACFetchConfigurationStatusChangedEventArgs(StringResources.FetchConfigError));
+                FireFetchPersonalizedConfigurationStatusChanged(new ACFetchPersonalizedConfigurationStatusChangedEventArgs(StringResources.FetchConfigError, username));
 
             }
             catch (OperationCanceledException)
@@ -398,7 +398,11 @@ namespace S2Access.Managers
                 string message = string.Format(CultureInfo.InvariantCulture,
                                                "Fetching configuration canceled.");
                 ACUtil.Log(false, "S2ConfigurationManager", message);
-                FireFetchConfigurationStatusChanged(new ACFetchConfigurationStatusChangedEventArgs(StringResources.FetchConfigCanceled));
+                FireFetchPersonalizedConfigurationStatusChanged(new ACFetchPersonalizedConfigurationStatusChangedEventArgs(StringResources.FetchConfigCanceled, username));
+            }
+            finally
+            {
+                controller?.disconnect();
             }
         }
         #endregion

@@ -245,11 +245,18 @@ namespace VideoOS.Platform.AccessControl.Plugin
             ConfigVersion = configVersion;
         }
 
+        public ACFetchPersonalizedConfigurationStatusChangedEventArgs(string error, string username)
+        {
+            Error = error;
+            Username = username;
+        }
+
         public double Progress { get; }
         public string Message { get; }
         public string Username { get; }
         public ACConfiguration Configuration { get; }
         public string ConfigVersion { get; }
+        public string Error { get; }
     }
 
     public static class ACUtil
