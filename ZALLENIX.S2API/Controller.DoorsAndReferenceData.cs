@@ -157,7 +157,7 @@ namespace ZALLENIX.S2API
                     use_data += "&disable=false";
                     break;
             }
-            var webclient = new System.Net.WebClient();
+            var webclient = new WebClient();
             // The shared client's header collection object is assigned, not copied, so the
             // Content-Type added on the next line also lands on _client's headers, until the request
             // takes it off them again when it is sent.
@@ -212,7 +212,7 @@ namespace ZALLENIX.S2API
             try
             {
                 var JsonObject = JObject.Parse(_client.DownloadString(Address + _cardFormatsPath));
-                var items = JsonConvert.DeserializeObject<S2CardFormat[]>(((JObject)JsonObject)["rows"].ToString());
+                var items = JsonConvert.DeserializeObject<S2CardFormat[]>(JsonObject["rows"].ToString());
                 // Same rule as access levels: old entries survive a failed download, a duplicate
                 // id leaves a partial set.
                 _cardFormats.Clear();
@@ -239,7 +239,7 @@ namespace ZALLENIX.S2API
             try
             {
                 var JsonObject = JObject.Parse(_client.DownloadString(Address + _cardStatusPath));
-                var items = JsonConvert.DeserializeObject<S2CardStatus[]>(((JObject)JsonObject)["rows"].ToString());
+                var items = JsonConvert.DeserializeObject<S2CardStatus[]>(JsonObject["rows"].ToString());
                 // Same rule as access levels: old entries survive a failed download, a duplicate
                 // id leaves a partial set.
                 _cardStatuses.Clear();

@@ -41,7 +41,7 @@ namespace ZALLENIX.S2API {
 			while(Connected) {
 				// The wait comes before the stop check, so a stop request can take up to one
 				// second to be seen.
-				System.Threading.Thread.Sleep(1000);
+				Thread.Sleep(1000);
 				
 				if(_stop) {
 					log("S2API: Stopping stateMonitoringLoop()");
@@ -69,30 +69,30 @@ namespace ZALLENIX.S2API {
 					JObject jo = JObject.Parse(result);
 
 					if(json.statusChanges != null) {
-						foreach (JProperty p_statuschange in jo["statusChanges"].ToList()) {
-							string s2name = p_statuschange.Name;
-							string state = p_statuschange.Children().FirstOrDefault()["state"].ToString();
+						foreach (JProperty statusChange in jo["statusChanges"].ToList()) {
+							string stateMachineId = statusChange.Name;
+							string state = statusChange.Children().FirstOrDefault()["state"].ToString();
 
-							if(_stateMachine.ContainsKey(s2name)) {
+							if(_stateMachine.ContainsKey(stateMachineId)) {
 								S2Object s2Object = null;
 								// The first character of the mapped key picks the collection, for
 								// example "p12" is looked up in _portals; other prefixes change
 								// nothing.
-								switch (_stateMachine[s2name].Substring(0,1)) {
+								switch (_stateMachine[stateMachineId].Substring(0,1)) {
 								case "p":
-									s2Object = _portals[_stateMachine[s2name]];
+									s2Object = _portals[_stateMachine[stateMachineId]];
 									((Portal) s2Object).State = state;
 									break;
 								case "n":
-									s2Object = _nodes[_stateMachine[s2name]];
+									s2Object = _nodes[_stateMachine[stateMachineId]];
 									((Node) s2Object).State = state;
 									break;
 								case "i":
-									s2Object = _inputs[_stateMachine[s2name]];
+									s2Object = _inputs[_stateMachine[stateMachineId]];
 									((Input) s2Object).State = state;
 									break;
 								case "o":
-									s2Object = _outputs[_stateMachine[s2name]];
+									s2Object = _outputs[_stateMachine[stateMachineId]];
 									((Output) s2Object).State = state;
 									break;
 								default:
@@ -139,9 +139,9 @@ namespace ZALLENIX.S2API {
 									//
 
 									// Look up node ID by node name
-									string name_Node = string.Empty;
-									if(item.networknode != null && getNodeIdByName((string) item.networknode, out name_Node)) {
-										s2Event.NodeId = name_Node;
+									string nodeId = string.Empty;
+									if(item.networknode != null && getNodeIdByName((string) item.networknode, out nodeId)) {
+										s2Event.NodeId = nodeId;
 									}
 
 									// Get ID from event string

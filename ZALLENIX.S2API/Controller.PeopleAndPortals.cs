@@ -14,23 +14,23 @@ namespace ZALLENIX.S2API
     {
         public void getS2EventTypes()
         {
-            string test = "";
+            string response = "";
             try
             {
                 //Get Event Types
-                test = _client.DownloadString(Address + "/monitor/log");
-                dynamic p = JObject.Parse(test);
-                JArray d = p.type.message;
+                response = _client.DownloadString(Address + "/monitor/log");
+                dynamic monitorLog = JObject.Parse(response);
+                JArray messages = monitorLog.type.message;
                 // Event type keys are the array index as a string; a repeated call throws on the
                 // duplicate key and marks the controller disconnected.
-                for (int i = 0; i < d.Count; i++)
-                    _s2EventTypes.Add(i.ToString(), d[i].ToString());
+                for (int i = 0; i < messages.Count; i++)
+                    _s2EventTypes.Add(i.ToString(), messages[i].ToString());
             }
             catch (Exception ex)
             {
                 Connected = false;
                 log("S2API: Error in getS2EventTypes() - " + ex.Message);
-                log("S2API: **********" + Environment.NewLine + test + Environment.NewLine + "S2API: **********");
+                log("S2API: **********" + Environment.NewLine + response + Environment.NewLine + "S2API: **********");
             }
             return;
         }
@@ -197,18 +197,18 @@ namespace ZALLENIX.S2API
 
         private void getMyPortals()
         {
-            string test = "";
+            string response = "";
             try
             {
                 //Get My Personal Portals
                 foreach (Partition p in _partitions.Values)
                 {
                     setActivePartition(p);
-                    test = _client.DownloadString(Address + _personalPortalPath);
-                    foreach (dynamic d in JArray.Parse(test))
+                    response = _client.DownloadString(Address + _personalPortalPath);
+                    foreach (dynamic portal in JArray.Parse(response))
                     {
                         // The "p" prefix keeps portal ids apart from other ids stored as strings.
-                        _validPortalIds.Add("p" + d.id.ToString());
+                        _validPortalIds.Add("p" + portal.id.ToString());
                     }
                 }
             }
@@ -216,7 +216,7 @@ namespace ZALLENIX.S2API
             {
                 Connected = false;
                 log("S2API: Error in getMyPortals() - " + ex.Message);
-                log("S2API: **********" + Environment.NewLine + test + Environment.NewLine + "S2API: **********");
+                log("S2API: **********" + Environment.NewLine + response + Environment.NewLine + "S2API: **********");
             }
             return;
         }

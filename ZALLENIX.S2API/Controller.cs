@@ -134,8 +134,6 @@ namespace ZALLENIX.S2API {
 				// the loop.
 				if (deserialized.configuration == null) throw new Exception("Invalid configuration JSON");
 
-				JObject jobject = JObject.Parse(rjson);
-
 				// getting partitions
 				GetPartitions();
 

@@ -93,7 +93,7 @@ namespace S2Access.Managers
                         if (_s2Creds.TryAdd(ID, obj))
                         {
                             ACUtil.Log(false, "ValidateUserCredentials", "Starting AuthInit Thread");
-                            _AuthThreads.TryAdd(ID, new Thread(new ParameterizedThreadStart(SCAccessSendAuthInit)));
+                            _AuthThreads.TryAdd(ID, new Thread(new ParameterizedThreadStart(SendAuthInit)));
                             _AuthThreads[ID].Start(ID);
                         }
                         else
@@ -127,7 +127,7 @@ namespace S2Access.Managers
             _messageCommunication.RegisterCommunicationFilter(new MessageReceiver(S2AccessAuthCredentialsResponseHandler), new CommunicationIdFilter("S2AccessAuthCredentialsResponse"));
         }
 
-        private void SCAccessSendAuthInit(object ID)
+        private void SendAuthInit(object ID)
         {
             string idString = ID as string;
             ACUtil.Log(false, "S2AccessAuthInit", $"Entering SendAuthInit to Smart Client ({idString}) ");
@@ -510,25 +510,25 @@ namespace S2Access.Managers
         public void StateEventReceived(object sender, Controller.StateEventArgs e)
         {
             ACUtil.Log(false, "StateEventReceived", "Updated Objects: " + e.updatedObjects.Count.ToString());
-            List<ACState> events = new List<ACState>();
+            List<ACState> states = new List<ACState>();
             //add state for updated items;
             foreach (S2Object obj in e.updatedObjects)
             {
                 string iconKey = "";
-                List<string> tmpList = new List<string>();
+                List<string> stateTypeIds = new List<string>();
                 switch (obj._id.Substring(0, 1))
                 {
                     case "n":
-                        tmpList.Add("sn" + ((Node)obj).State);
+                        stateTypeIds.Add("sn" + ((Node)obj).State);
                         iconKey = getNodeStateIcon(((Node)obj).State, _system.ConnectionManager.Controller);
                         break;
                     case "p":
-                        tmpList.Add("sp" + ((Portal)obj).State);
+                        stateTypeIds.Add("sp" + ((Portal)obj).State);
                         iconKey = getPortalStateIcon(((Portal)obj).State, _system.ConnectionManager.Controller);
                         break;
                     case "i":
                         string state = ((Input)obj).State;
-                        tmpList.Add("si" + state);
+                        stateTypeIds.Add("si" + state);
                         iconKey = getInputStateIcon(state, _system.ConnectionManager.Controller);
                         if (Convert.ToInt32(state) > 0)
                         {
@@ -536,16 +536,16 @@ namespace S2Access.Managers
                         }
                         break;
                     case "o":
-                        tmpList.Add("so" + ((Output)obj).State);
+                        stateTypeIds.Add("so" + ((Output)obj).State);
                         iconKey = getOutputStateIcon(((Output)obj).State, _system.ConnectionManager.Controller);
                         break;
                 }
 
-                ACState ev = new ACState(obj._id, tmpList, iconKey, Plugin.Properties.Empty);
-                events.Add(ev);
+                ACState acstate = new ACState(obj._id, stateTypeIds, iconKey, Plugin.Properties.Empty);
+                states.Add(acstate);
             }
 
-            FireStatesChanged(events);
+            FireStatesChanged(states);
         }
 
         public static string getPortalStateIcon(string state, Controller controller)

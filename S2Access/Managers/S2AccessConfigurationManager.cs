@@ -165,10 +165,10 @@ namespace S2Access.Managers
             }
 
              // Output states
-            foreach (var iss in controller.OutputStates)
+            foreach (var os in controller.OutputStates)
             {
-                string icon = S2AccessStateManager.getOutputStateIcon(iss.Key, controller);
-                result.Add(new ACStateType("so" + iss.Key, iss.Value, icon, Properties.Empty, Categories.Empty));
+                string icon = S2AccessStateManager.getOutputStateIcon(os.Key, controller);
+                result.Add(new ACStateType("so" + os.Key, os.Value, icon, Properties.Empty, Categories.Empty));
             }
 
             // S2 event types
