@@ -608,18 +608,18 @@ namespace S2Access.Managers
 
         public static string getInputStateIcon(string state, Controller controller)
         {
-            string icon = "InputInit";
+            string icon = Plugin.CustomIcons.InputInit;
             if (controller.InputStates.ContainsKey(state))
             {
                 switch (controller.InputStates[state])
                 {
                     case "Normal":
-                        icon = "InputNormal";
+                        icon = Plugin.CustomIcons.InputNormal;
                         break;
                     case "Shorted":
                     case "Open":
                     case "Alarm":
-                        icon = "InputAlarm";
+                        icon = Plugin.CustomIcons.InputAlarm;
                         break;
                 }
             }
@@ -628,17 +628,17 @@ namespace S2Access.Managers
 
         public static string getOutputStateIcon(string state, Controller controller)
         {
-            string icon = "OutputInit";
+            string icon = Plugin.CustomIcons.OutputInit;
             if (controller.OutputStates.ContainsKey(state))
             {
                 switch (controller.OutputStates[state])
                 {
                     case "Inactive":
-                        icon = "OutputNormal";
+                        icon = Plugin.CustomIcons.OutputNormal;
                         break;
                     case "Active":
                     case "Active Timed":
-                        icon = "OutputAlarm";
+                        icon = Plugin.CustomIcons.OutputAlarm;
                         break;
                 }
             }

@@ -54,13 +54,13 @@ namespace S2Access.Managers
             {
                 foreach (var acProperty in configuration.ACServer.Properties)
                 {
-                    if (acProperty.Key == "User")
+                    if (acProperty.Key == PropertyKeys.User)
                         UserName = acProperty.Value;
 
-                    if (acProperty.Key == "Pass")
+                    if (acProperty.Key == PropertyKeys.Pass)
                         Password = acProperty.Value;
 
-                    if (acProperty.Key == "Address")
+                    if (acProperty.Key == PropertyKeys.Address)
                         Address = acProperty.Value;
 
                     if (acProperty.Key == "EnableBeta")
@@ -212,7 +212,7 @@ namespace S2Access.Managers
             result.AddRange(inputEventList);
 
             // Controller
-            result.Add(new ACServerType("Controller", StringResources.Type_Controller, ACBuiltInIconKeys.Server, Properties.Empty, Categories.Empty,
+            result.Add(new ACServerType(TypeId.Controller, StringResources.Type_Controller, ACBuiltInIconKeys.Server, Properties.Empty, Categories.Empty,
                                         new List<string>() { "S2Connected", "S2Disconnected" }, CommandTypeIds.Empty, controllerEventList.Select(e => e.Id)));
 
 
@@ -229,24 +229,24 @@ namespace S2Access.Managers
             }
             
             // The server's display name is the configured address.
-            var acs = new ACServer(acsId, Address, ACBuiltInIconKeys.Server, Properties.Empty, "Controller");
+            var acs = new ACServer(acsId, Address, ACBuiltInIconKeys.Server, Properties.Empty, TypeId.Controller);
             
             result.Add(acs);
 
 
             // Node
-            result.Add(new ACUnitType("Node", StringResources.Type_Node, ACBuiltInIconKeys.Controller, Properties.Empty, Categories.Empty,
+            result.Add(new ACUnitType(TypeId.Node, StringResources.Type_Node, ACBuiltInIconKeys.Controller, Properties.Empty, Categories.Empty,
                                         controller.NodeStates.Keys.Select(value => "sn" + value).ToList(), CommandTypeIds.Empty, nodeEventList.Select(e => e.Id)));
 
             foreach (var node in controller.Nodes.Values)
             {
                 // Nodes have no parent, and the empty string marks them as top-level units. Inputs
                 // and outputs are parented to their NodeId, which must match a node id added here.
-                result.Add(new ACUnit(node._id, node._name, ACBuiltInIconKeys.Controller, Properties.Empty, "Node", ""));
+                result.Add(new ACUnit(node._id, node._name, ACBuiltInIconKeys.Controller, Properties.Empty, TypeId.Node, ParentId.Empty));
             }
             
             // Input
-            result.Add(new ACUnitType("Input", StringResources.Type_Input, "InputNormal", Properties.Empty, Categories.Empty,
+            result.Add(new ACUnitType(TypeId.Input, StringResources.Type_Input, CustomIcons.InputNormal, Properties.Empty, Categories.Empty,
                                 controller.InputStates.Keys.Select(value => "si" + value).ToList(), CommandTypeIds.Empty, inputEventList.Select(e => e.Id)));
 
 
@@ -255,28 +255,28 @@ namespace S2Access.Managers
                 // The state machine id is carried as a property, presumably so that later state
                 // lookups can map the unit to its S2 state machine.
                 var stateMachine = new ACProperty("stateMachineId", input._stateMachineId);
-                result.Add(new ACUnit(input._id, input._name, ACBuiltInIconKeys.Controller, new List<ACProperty>() { stateMachine }, "Input", input.NodeId));
+                result.Add(new ACUnit(input._id, input._name, ACBuiltInIconKeys.Controller, new List<ACProperty>() { stateMachine }, TypeId.Input, input.NodeId));
             }           
 
             // Output
-            result.Add(new ACUnitType("Output", StringResources.Type_Output, "OutputNormal", Properties.Empty, Categories.Empty,
+            result.Add(new ACUnitType(TypeId.Output, StringResources.Type_Output, CustomIcons.OutputNormal, Properties.Empty, Categories.Empty,
                                         controller.OutputStates.Keys.Select(value => "so" + value).ToList(), CommandTypeIds.Empty, EventTypeIds.Empty));
 
 
             foreach (var output in controller.Outputs.Values)
             {
                 var stateMachine = new ACProperty("stateMachineId", output._stateMachineId);
-                result.Add(new ACUnit(output._id, output._name, ACBuiltInIconKeys.Controller, new List<ACProperty>() { stateMachine }, "Output", output.NodeId));
+                result.Add(new ACUnit(output._id, output._name, ACBuiltInIconKeys.Controller, new List<ACProperty>() { stateMachine }, TypeId.Output, output.NodeId));
             }
             
             // Portal
-            result.Add(new ACUnitType("Portal", StringResources.Type_Door, ACBuiltInIconKeys.Door, Properties.Empty,
+            result.Add(new ACUnitType(TypeId.Portal, StringResources.Type_Door, ACBuiltInIconKeys.Door, Properties.Empty,
                                       new string[] { ACBuiltInUnitTypeCategories.Door },
                                       controller.PortalStates.Keys.Select(value => "sp" + value).ToList(),
                                       Controller.PortalCommandList, portalEventList.Select( e => e.Id)));
 
             // Reader
-            result.Add(new ACUnitType("Reader", StringResources.Type_Reader, ACBuiltInIconKeys.AccessPoint, Properties.Empty,
+            result.Add(new ACUnitType(TypeId.Reader, StringResources.Type_Reader, ACBuiltInIconKeys.AccessPoint, Properties.Empty,
                                       new string[] { ACBuiltInUnitTypeCategories.AccessPoint },
                                       StateTypeIds.Empty,
                                       CommandTypeIds.Empty,
@@ -285,11 +285,11 @@ namespace S2Access.Managers
             foreach (var portal in controller.Portals.Values)
             {
                 var stateMachine = new ACProperty("stateMachineId", portal._stateMachineId);
-                result.Add(new ACUnit(portal._id, portal._name, ACBuiltInIconKeys.Door, new List<ACProperty>() { stateMachine }, "Portal", ""));
+                result.Add(new ACUnit(portal._id, portal._name, ACBuiltInIconKeys.Door, new List<ACProperty>() { stateMachine }, TypeId.Portal, ParentId.Empty));
                 // Each portal also produces a reader unit with the id "r" plus the portal id,
                 // whose parent is the portal. A portal with id 12 gives reader "r12", named after
                 // the portal with " Reader" appended.
-                result.Add(new ACUnit($"r{portal._id}", $"{portal._name} Reader", ACBuiltInIconKeys.AccessPoint, Properties.Empty, "Reader", portal._id));
+                result.Add(new ACUnit($"r{portal._id}", $"{portal._name} Reader", ACBuiltInIconKeys.AccessPoint, Properties.Empty, TypeId.Reader, portal._id));
             }
             return result;
         }
@@ -303,7 +303,7 @@ namespace S2Access.Managers
         {
             try
             {
-                ACUtil.Log(false, "S2ConfigurationManager", "Fetching configuration...");
+                ACUtil.Log(false, LogLocation.ConfigurationManager, "Fetching configuration...");
                 // The cancel flag is reset at the start of every fetch. A cancel requested before
                 // the fetch thread runs is therefore discarded.
                 _cancelFetchConfiguration = false;
@@ -326,21 +326,21 @@ namespace S2Access.Managers
                 // Fetched elements reach the admin tool only through this event, raised on the
                 // background thread. Disconnect runs after the event, or after a failure.
                 FireFetchConfigurationStatusChanged(new ACFetchConfigurationStatusChangedEventArgs(ACConfiguration.CreateACConfiguration(DateTime.Now, config)));
-                ACUtil.Log(false, "S2ConfigurationManager", "Fetching configuration complete.");
+                ACUtil.Log(false, LogLocation.ConfigurationManager, "Fetching configuration complete.");
 
             }
             catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 string message = string.Format(CultureInfo.InvariantCulture,
                                                "Error creating configuration: {0}", ex.Message);
-                ACUtil.Log(true, "S2ConfigurationManager", message);
+                ACUtil.Log(true, LogLocation.ConfigurationManager, message);
                 FireFetchConfigurationStatusChanged(new ACFetchConfigurationStatusChangedEventArgs(StringResources.FetchConfigError));
             }
             catch (OperationCanceledException)
             {
                 string message = string.Format(CultureInfo.InvariantCulture,
                                                "Fetching configuration canceled.");
-                ACUtil.Log(false, "S2ConfigurationManager", message);
+                ACUtil.Log(false, LogLocation.ConfigurationManager, message);
                 FireFetchConfigurationStatusChanged(new ACFetchConfigurationStatusChangedEventArgs(StringResources.FetchConfigCanceled));
             }
             finally
@@ -354,7 +354,7 @@ namespace S2Access.Managers
             Controller controller = null;
             try
             {
-                ACUtil.Log(false, "S2ConfigurationManager", "Fetching personalized (" + username + ") configuration...");
+                ACUtil.Log(false, LogLocation.ConfigurationManager, "Fetching personalized (" + username + ") configuration...");
                 // This shares the cancel flag with the shared-configuration fetch, so starting
                 // either fetch clears a pending cancel for the other.
                 _cancelFetchConfiguration = false;
@@ -382,14 +382,14 @@ namespace S2Access.Managers
                 // version string "1". The configVersion received by
                 // StartFetchPersonalizedConfiguration is not used here.
                 FireFetchPersonalizedConfigurationStatusChanged(new ACFetchPersonalizedConfigurationStatusChangedEventArgs(ACConfiguration.CreateACConfiguration(DateTime.Now, config), username, "1"));
-                ACUtil.Log(false, "S2ConfigurationManager", "Fetching personalized (" + username + ") configuration complete.");
+                ACUtil.Log(false, LogLocation.ConfigurationManager, "Fetching personalized (" + username + ") configuration complete.");
 
             }
             catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 string message = string.Format(CultureInfo.InvariantCulture,
                                                "Error creating configuration: {0}", ex.Message);
-                ACUtil.Log(true, "S2ConfigurationManager", message);
+                ACUtil.Log(true, LogLocation.ConfigurationManager, message);
                 FireFetchPersonalizedConfigurationStatusChanged(new ACFetchPersonalizedConfigurationStatusChangedEventArgs(StringResources.FetchConfigError, username));
 
             }
@@ -397,7 +397,7 @@ namespace S2Access.Managers
             {
                 string message = string.Format(CultureInfo.InvariantCulture,
                                                "Fetching configuration canceled.");
-                ACUtil.Log(false, "S2ConfigurationManager", message);
+                ACUtil.Log(false, LogLocation.ConfigurationManager, message);
                 FireFetchPersonalizedConfigurationStatusChanged(new ACFetchPersonalizedConfigurationStatusChangedEventArgs(StringResources.FetchConfigCanceled, username));
             }
             finally

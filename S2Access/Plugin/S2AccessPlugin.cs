@@ -34,7 +34,7 @@ namespace S2Access.Plugin
         /// </summary>
         public override System.Version Version
         {
-            get { return new System.Version("1.0.0.0"); }
+            get { return new System.Version(AssemblyInfo.Version); }
         }
 
         private List<ACPropertyDefinition> _propertyDefinitions = new List<ACPropertyDefinition>();
@@ -62,14 +62,13 @@ namespace S2Access.Plugin
         {
             get
             {
-                var versionCharacter = "0";
                 // Only values 1 to 26 get a letter suffix. Anything else, including the current
                 // "0", yields the plain text "1.0".
-                if (!int.TryParse(versionCharacter, out var number) || number <= 0 || number >= 27)
-                    return string.Format(CultureInfo.InvariantCulture, "{0}.{1}", "1", "0");
+                if (!int.TryParse(AssemblyInfo.Revision, out var number) || number <= 0 || number >= 27)
+                    return string.Format(CultureInfo.InvariantCulture, "{0}.{1}", AssemblyInfo.Major, AssemblyInfo.Minor);
 
                 // The number maps to a lowercase letter, so 1 gives "1.0a" and 3 gives "1.0c".
-                return string.Format(CultureInfo.InvariantCulture, "{0}.{1}{2}", "1", "0", (char)('a' + number - 1));
+                return string.Format(CultureInfo.InvariantCulture, "{0}.{1}{2}", AssemblyInfo.Major, AssemblyInfo.Minor, (char)('a' + number - 1));
             }
         }
 
@@ -84,12 +83,12 @@ namespace S2Access.Plugin
         {
             // Each icon name must match one of the CustomIcons constants, because states refer to
             // icons by these names.
-            _icons.Add(new ACIconInfo("InputNormal", S2Access.Properties.Resources.InputNormal));
-            _icons.Add(new ACIconInfo("InputAlarm", S2Access.Properties.Resources.InputAlarm));
-            _icons.Add(new ACIconInfo("InputInit", S2Access.Properties.Resources.InputInit));
-            _icons.Add(new ACIconInfo("OutputNormal", S2Access.Properties.Resources.OutputNormal));
-            _icons.Add(new ACIconInfo("OutputAlarm", S2Access.Properties.Resources.OutputAlarm));
-            _icons.Add(new ACIconInfo("OutputInit", S2Access.Properties.Resources.OutputInit));
+            _icons.Add(new ACIconInfo(CustomIcons.InputNormal, S2Access.Properties.Resources.InputNormal));
+            _icons.Add(new ACIconInfo(CustomIcons.InputAlarm, S2Access.Properties.Resources.InputAlarm));
+            _icons.Add(new ACIconInfo(CustomIcons.InputInit, S2Access.Properties.Resources.InputInit));
+            _icons.Add(new ACIconInfo(CustomIcons.OutputNormal, S2Access.Properties.Resources.OutputNormal));
+            _icons.Add(new ACIconInfo(CustomIcons.OutputAlarm, S2Access.Properties.Resources.OutputAlarm));
+            _icons.Add(new ACIconInfo(CustomIcons.OutputInit, S2Access.Properties.Resources.OutputInit));
         }
 
         /// <summary>
